@@ -16,7 +16,6 @@ namespace ClickShare.Helpers.Tests
 		public const string PackageId = "MelvoApp";
 		public const string Helper = "Helper.exe";
 		public const string RunKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Run";
-		public const string AllUsersRunKey = @"Software\Microsoft\Windows\CurrentVersion\Run";
 		public const string FirewallKey = @"SYSTEM\ControlSet001\Services\SharedAccess\Parameters\FirewallPolicy\FirewallRules";
 		public const string ClientKey = @"SOFTWARE\Melvorix\ClickShare Client";
 		public const string InstallerKey = @"SOFTWARE\Melvorix\ClickShare Installer";
@@ -29,7 +28,7 @@ namespace ClickShare.Helpers.Tests
 			Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\Melvorix", false);
 			Registry.LocalMachine.DeleteSubKeyTree(FirewallKey, false);
 			Registry.LocalMachine.CreateSubKey(FirewallKey).Dispose();
-			foreach (var run in new[] { Registry.CurrentUser.CreateSubKey(RunKey), Registry.LocalMachine.CreateSubKey(AllUsersRunKey) })
+			foreach (var run in new[] { Registry.CurrentUser.CreateSubKey(RunKey), Registry.LocalMachine.CreateSubKey(RunKey) })
 			{
 				using (run) run.DeleteValue(AppName, false);
 			}
@@ -57,13 +56,13 @@ namespace ClickShare.Helpers.Tests
 			}
 			File.WriteAllText(Path.Combine(packages, "RELEASES"), lines.ToString());
 
-			var version0 = versions[versions.Length - 1];
+			var newest = versions[versions.Length - 1];
 			var content = Path.Combine(Root, "content.txt");
-			File.WriteAllText(content, version0);
-			var builder = new PackageBuilder { Id = PackageId, Version = new SemanticVersion(version0), Description = "Melvo client" };
+			File.WriteAllText(content, newest);
+			var builder = new PackageBuilder { Id = PackageId, Version = new SemanticVersion(newest), Description = "Melvo client" };
 			builder.Authors.Add("tests");
 			builder.Files.Add(new PhysicalPackageFile { SourcePath = content, TargetPath = "content/version.txt" });
-			using (var stream = File.Create(Path.Combine(packages, PackageId + "-" + version0 + "-full.nupkg")))
+			using (var stream = File.Create(Path.Combine(packages, PackageId + "-" + newest + "-full.nupkg")))
 			{
 				builder.Save(stream);
 			}

@@ -20,10 +20,10 @@ namespace ClickShare.Helpers.Tests
 			Assert.Equal(exe + " --minimized  -launchedAutoRun", Value(Registry.CurrentUser, RunKey, AppName));
 
 			Assert.True(install.Manager.TryCreateAllusersRunAtWindowsStartupRegistryKey());
-			Assert.Equal(exe + " --minimized", Value(Registry.LocalMachine, AllUsersRunKey, AppName));
-			Set(Registry.LocalMachine, AllUsersRunKey, AppName, "/elsewhere/Melvo.exe");
+			Assert.Equal(exe + " --minimized", Value(Registry.LocalMachine, RunKey, AppName));
+			Set(Registry.LocalMachine, RunKey, AppName, "/elsewhere/Melvo.exe");
 			Assert.True(install.Manager.TryCreateAllusersRunAtWindowsStartupRegistryKey());
-			Assert.Equal("/elsewhere/Melvo.exe", Value(Registry.LocalMachine, AllUsersRunKey, AppName));
+			Assert.Equal("/elsewhere/Melvo.exe", Value(Registry.LocalMachine, RunKey, AppName));
 		}
 
 		[Fact]
