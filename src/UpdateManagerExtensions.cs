@@ -258,7 +258,8 @@ namespace ClickShare.Helpers
 
 		/// <summary>
 		/// Uninstall cleanup in this fixed order. The firewall and HKLM steps catch only
-		/// UnauthorizedAccessException, so any other failure there stops the remaining steps.
+		/// UnauthorizedAccessException and SecurityException (no write access to HKLM), so any
+		/// other failure there stops the remaining steps.
 		/// </summary>
 		public static void RemoveRegistryKeys(this UpdateManager updateManager)
         {
@@ -310,6 +311,10 @@ namespace ClickShare.Helpers
 			{
 				Log.Debug(ex.Message ?? "");
 			}
+			catch (System.Security.SecurityException ex)
+			{
+				Log.Debug(ex.Message ?? "");
+			}
 		}
 
         /// <summary>
@@ -323,6 +328,10 @@ namespace ClickShare.Helpers
                 Registry.LocalMachine.DeleteSubKeyTree(kRegKeyClickShareInstaller, false);
             }
             catch (UnauthorizedAccessException ex)
+            {
+                Log.Debug(ex.Message ?? "");
+            }
+            catch (System.Security.SecurityException ex)
             {
                 Log.Debug(ex.Message ?? "");
             }
