@@ -9,7 +9,6 @@ namespace ClickShare.Helpers.Tests
 {
 	public class UpdateManagerExtensionsTests
 	{
-		// J1
 		[Fact]
 		public void RunAtStartupEntries()
 		{
@@ -40,7 +39,6 @@ namespace ClickShare.Helpers.Tests
 			Assert.Equal("/old/Melvo.exe --minimized", Value(Registry.CurrentUser, RunKey, AppName));
 		}
 
-		// J2
 		[Fact]
 		public void RemoveRegistryKeysCleansUpForUninstall()
 		{
@@ -71,7 +69,6 @@ namespace ClickShare.Helpers.Tests
 			}
 		}
 
-		// J3
 		[Fact]
 		public void FirstRunPicksOtherAppFolderCopiesHelperAndMarksTheRestDead()
 		{
@@ -137,7 +134,6 @@ namespace ClickShare.Helpers.Tests
 			Assert.Equal(current, Value(Registry.CurrentUser, InstallerKey, "LastNativeAppPath"));
 		}
 
-		// J4
 		[Fact]
 		public void UpdateWebComponentReplacesTheRunningFolder()
 		{
@@ -155,7 +151,6 @@ namespace ClickShare.Helpers.Tests
 			Assert.False(File.Exists(Path.Combine(install.AppDir("1.0.0"), "WebComponent", "stale.js")));
 		}
 
-		// J5
 		[Fact]
 		public void CalendarMigrationRunsOnce()
 		{
@@ -216,7 +211,6 @@ namespace ClickShare.Helpers.Tests
 			Assert.Equal("false", Value(Registry.CurrentUser, ClientKey, "CalendarIntegration"));
 		}
 
-		// J6
 		[Fact]
 		public void InstallDateIsKeptUnlessOverwritten()
 		{
@@ -231,7 +225,6 @@ namespace ClickShare.Helpers.Tests
 			Assert.NotEqual("kept", Value(Registry.CurrentUser, ClientKey, "InstallDate"));
 		}
 
-		// J7
 		[Fact]
 		public void UpdateFlags()
 		{
@@ -282,7 +275,6 @@ namespace ClickShare.Helpers.Tests
 			Assert.Equal("/opt/setup.exe", UpdateManagerExtensions.getSetupFilePath());
 		}
 
-		// J8
 		[Fact]
 		public void UnsentReportValues()
 		{
@@ -309,7 +301,6 @@ namespace ClickShare.Helpers.Tests
 			Assert.Equal("", UpdateManagerExtensions.GetUnsentHttpErrorContent());
 		}
 
-		// J9
 		[Fact]
 		public void StartMenuShortcutIsCreatedThenRetargeted()
 		{
@@ -351,7 +342,6 @@ namespace ClickShare.Helpers.Tests
 			Assert.False(File.Exists(Path.Combine(install.Root, "Programs", "Melvorix", "ClickShare.lnk")));
 		}
 
-		// J10
 		[Fact]
 		public void ShortcutsAreRemoved()
 		{
