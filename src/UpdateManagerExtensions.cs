@@ -1173,10 +1173,9 @@ namespace ClickShare.Helpers
 		private static void UpdateAppLink(this UpdateManager updateManager, string pathShortcut, string exeName)
 		{
 			var rootAppDirectory = updateManager.RootAppDirectory;
-			var appsFolder = rootAppDirectory;
-			var releases = Utility.LoadLocalReleases(appsFolder);
+			var releases = Utility.LoadLocalReleases(rootAppDirectory);
 			var currentRelease = Utility.FindCurrentVersion(releases);
-			var target = Path.Combine(Utility.AppDirForRelease(Log, appsFolder, currentRelease), exeName);
+			var target = Path.Combine(Utility.AppDirForRelease(Log, rootAppDirectory, currentRelease), exeName);
 			var shortcut = new ShellLink(pathShortcut);
 
 			Log.Info("Processing shortcut '" + shortcut.ShortCutFile + "'");
@@ -1184,7 +1183,7 @@ namespace ClickShare.Helpers
 			var oldTarget = Environment.ExpandEnvironmentVariables(shortcut.Target);
 			Log.Info("Old shortcut target: '" + oldTarget + "'");
 
-			string newTarget = Path.Combine(appsFolder, Path.GetFileName(shortcut.Target));
+			string newTarget = Path.Combine(rootAppDirectory, Path.GetFileName(shortcut.Target));
 			Log.Info("New shortcut target: '" + newTarget + "'");
 
 			shortcut.Target = newTarget;
