@@ -1231,12 +1231,12 @@ namespace ClickShare.Helpers
 					Description = zpkg.Description,
 				};
 
-				// Only the first ".exe" is not special here. Every occurrence of ".exe" and every
-				// space is removed. For example, "Click Share.exe" becomes "ClickShare".
-				var appUserModelId = exeName.Replace(".exe", "").Replace(" ", "");
-				var toastActivatorCLSID = zpkg.Id.Replace(" ", "");
+				// Every ".exe" in the name is removed, not only the extension, and so is every
+				// space. For example, "Click Share.exe" becomes "ClickShare".
+				var exeId = exeName.Replace(".exe", "").Replace(" ", "");
+				var packageId = zpkg.Id.Replace(" ", "");
 
-				var squirrelAumId = string.Format("com.squirrel.{0}.{1}", toastActivatorCLSID, appUserModelId);
+				var squirrelAumId = string.Format("com.squirrel.{0}.{1}", packageId, exeId);
 				var id = Utility.CreateGuidFromHash(Encoding.UTF8.GetBytes(squirrelAumId), Utility.IsoOidNamespace);
 
 				sl.SetAppUserModelId(squirrelAumId);
