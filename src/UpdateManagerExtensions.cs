@@ -744,9 +744,6 @@ namespace ClickShare.Helpers
 				}
 			}
 
-			// keyHKCU is already disposed by its using declaration, so this second Dispose has no
-			// further effect.
-			keyHKCU?.Dispose();
 			Log.Info("CalendarIntegrationChangedByAdminCheck done!");
 		}
 		/// <summary>
