@@ -405,7 +405,7 @@ namespace ClickShare.Helpers
 				{
 					string runAppPath = Path.Combine(dir, nativeExeName);
 					string deadAppPath = Path.Combine(dir, ".dead");
-					if (string.Compare(runAppPath, tempNativeApp, true) != 0 && !File.Exists(deadAppPath) && File.Exists(runAppPath) == true)
+					if (string.Compare(runAppPath, tempNativeApp, true) != 0 && !File.Exists(deadAppPath) && File.Exists(runAppPath))
 					{
 						runNativeApp = runAppPath;
 					}
